@@ -82,8 +82,10 @@ namespace ObnoRel.Client
 
             Directory.CreateDirectory(targetDir);
             string tgt = targetDir;
-            // A trailing backslash makes the tool treat the target as a folder.
-            if (!tgt.EndsWith(@"\")) tgt += @"\";
+            // A trailing separator makes the tool treat the target as a folder. It is the
+            // platform's own (a backslash on Windows), since a backslash before the closing quote
+            // would escape it on other systems.
+            if (!tgt.EndsWith(Path.DirectorySeparatorChar.ToString())) tgt += Path.DirectorySeparatorChar;
 
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = unrarExe;
