@@ -87,7 +87,7 @@ namespace ObnoRel.VerifyGen
 
             if (String.IsNullOrEmpty(dir))
             {
-                dir = Path.GetDirectoryName(Path.GetFullPath(SelfPath()));
+                dir = AppDir();
             }
             // Drag-and-drop and shortcuts can pass the path wrapped in quotes. These are removed
             // before the path is resolved.
