@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Text.RegularExpressions;
 using ObnoRel.Client;
 using Xunit;
 
@@ -12,21 +11,9 @@ namespace ObnoRel.Tests
     /// <summary>
     /// ObnoRel.Client 的規則: 解析器、路徑安全、MD5 快取、記錄、顯示、程式檢查、解壓縮。
     /// </summary>
-    public class ClientTests : IDisposable
+    public class ClientTests : TempFolderTest
     {
         private const string AbcMd5 = "900150983cd24fb0d6963f7d28e17f72";
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ObnoRelTest_" + Guid.NewGuid().ToString("N"));
-
-        public ClientTests()
-        {
-            Directory.CreateDirectory(_dir);
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(_dir, true); }
-            catch {}
-        }
 
         [Fact]
         public void PlistSortsByNumberAndSkipsComments()

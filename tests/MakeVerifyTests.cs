@@ -11,7 +11,7 @@ namespace ObnoRel.Tests
     /// MakeVerify.exe 的工作。測試主機沒有 entry assembly，所以和使用者一樣另外啟動 exe，
     /// 每個測試一個新的暫存資料夾。
     /// </summary>
-    public class MakeVerifyTests : IDisposable
+    public class MakeVerifyTests : TempFolderTest
     {
         // sample.rar: b.txt = "abc", data/a.txt = "hello"
         private const string HelloMd5 = "5d41402abc4b2a76b9719d911017c592";
@@ -20,18 +20,6 @@ namespace ObnoRel.Tests
 
         // xunit may shadow-copy the test dll; the base directory is still the build output.
         public static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ObnoRelTest_" + Guid.NewGuid().ToString("N"));
-
-        public MakeVerifyTests()
-        {
-            Directory.CreateDirectory(_dir);
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(_dir, true); }
-            catch {}
-        }
 
         [Fact]
         public void FolderArgumentWritesBothLists()
