@@ -152,7 +152,7 @@ namespace ObnoRel.Tests
         [Fact]
         public void RarExtractorExtractsFixture()
         {
-            RarExtractor.Extract(Path.Combine(MakeVerifyTests.OutDir, "UnRAR.exe"), Path.Combine(MakeVerifyTests.OutDir, "sample.rar"), _dir);
+            RarExtractor.Extract(Path.Combine(OutDir, "UnRAR.exe"), Path.Combine(OutDir, "sample.rar"), _dir);
             Assert.Equal("abc", File.ReadAllText(Path.Combine(_dir, "b.txt")));
             Assert.Equal("hello", File.ReadAllText(Path.Combine(_dir, "data", "a.txt")));
         }
@@ -162,7 +162,7 @@ namespace ObnoRel.Tests
         {
             string notRar = Path.Combine(_dir, "bad.rar");
             File.WriteAllText(notRar, "no archive");
-            IOException ex = Assert.Throws<IOException>(() => RarExtractor.Extract(Path.Combine(MakeVerifyTests.OutDir, "UnRAR.exe"), notRar, Path.Combine(_dir, "out")));
+            IOException ex = Assert.Throws<IOException>(() => RarExtractor.Extract(Path.Combine(OutDir, "UnRAR.exe"), notRar, Path.Combine(_dir, "out")));
             Assert.Contains("UnRAR 代碼 2", ex.Message);
 
             Assert.Throws<FileNotFoundException>(() => RarExtractor.Extract(Path.Combine(_dir, "UnRAR.exe"), notRar, Path.Combine(_dir, "out")));

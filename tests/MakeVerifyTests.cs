@@ -18,9 +18,6 @@ namespace ObnoRel.Tests
         private const string AbcMd5 = "900150983cd24fb0d6963f7d28e17f72";
         private const string EmptyMd5 = "d41d8cd98f00b204e9800998ecf8427e";
 
-        // xunit may shadow-copy the test dll; the base directory is still the build output.
-        public static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
-
         [Fact]
         public void FolderArgumentWritesBothLists()
         {

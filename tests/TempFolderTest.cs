@@ -8,6 +8,9 @@ namespace ObnoRel.Tests
     /// </summary>
     public abstract class TempFolderTest : IDisposable
     {
+        // xunit may shadow-copy the test dll; the base directory is still the build output, where
+        // MakeVerify.exe, UnRAR.exe and sample.rar are.
+        protected static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
         protected readonly string _dir = Path.Combine(Path.GetTempPath(), "ObnoRelTest_" + Guid.NewGuid().ToString("N"));
 
         protected TempFolderTest()
