@@ -128,7 +128,7 @@ namespace ObnoRel.Client
                     // the end of the output.
                     if (detail.Length > 800) detail = detail.Substring(detail.Length - 800);
                     throw new IOException("解壓縮失敗 (UnRAR 代碼 " + code + " - " + CodeText(code) + ")\r\n"
-                        + System.IO.Path.GetFileName(archivePath) + (detail.Length > 0 ? "\r\n" + detail : ""));
+                        + Path.GetFileName(archivePath) + (detail.Length > 0 ? "\r\n" + detail : ""));
                 }
             }
         }

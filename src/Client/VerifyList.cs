@@ -185,7 +185,7 @@ namespace ObnoRel.Client
             }
 
             long size;
-            if (!Int64.TryParse(sizeText, System.Globalization.NumberStyles.Integer, CultureInfo.InvariantCulture, out size))
+            if (!Int64.TryParse(sizeText, NumberStyles.Integer, CultureInfo.InvariantCulture, out size))
             {
                 throw new FormatException("verify.txt 第 " + lineNo + " 行大小不是數字: " + raw);
             }
