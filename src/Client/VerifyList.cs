@@ -89,8 +89,7 @@ namespace ObnoRel.Client
             for (int i = 0; i < lines.Length; i++)
             {
                 string raw = lines[i];
-                string line = raw.Trim().Trim('\uFEFF');
-                line = line.Trim();
+                string line = raw.Trim().Trim('\uFEFF').Trim();
                 int lineNo = i + 1;
                 if (line.Length == 0)
                 {
