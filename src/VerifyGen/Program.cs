@@ -309,7 +309,6 @@ namespace ObnoRel.VerifyGen
             }
 
             Console.WriteLine("plist.txt 共 " + names.Count + " 個項目:");
-            int shown = 0;
             List<string> exes = new List<string>();
             for (int i = 0; i < names.Count; i++)
             {
@@ -320,7 +319,7 @@ namespace ObnoRel.VerifyGen
                 }
                 // Only the first 15 names are printed. The count of the rest is shown after the
                 // loop.
-                if (shown++ < 15)
+                if (i < 15)
                 {
                     Console.WriteLine("  " + n);
                 }
