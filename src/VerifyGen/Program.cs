@@ -391,7 +391,7 @@ namespace ObnoRel.VerifyGen
             }
             return Eq(name, "plist.txt") || Eq(name, outName) || Eq(name, Path.GetFileName(SelfPath()))
                 || Eq(name, "產生清單.bat") || Eq(name, "UnRAR.exe") || Eq(name, "UnRAR-license.txt")
-                || Eq(name, "update.cache") || Eq(name, "update.dat") || Eq(name, "patch.log");
+                || Eq(name, "update.cache") || Eq(name, "update.dat") || Eq(name, PatchLog.FileName);
         }
 
         private static bool HasNonAscii(string text)
@@ -499,7 +499,7 @@ namespace ObnoRel.VerifyGen
             seen["UnRAR-license.txt"] = true;
             seen["update.cache"] = true;
             seen["update.dat"] = true;
-            seen["patch.log"] = true;
+            seen[PatchLog.FileName] = true;
 
             List<string> missed = new List<string>();
             string prefix = dir.EndsWith("\\") ? dir : dir + "\\";
